@@ -55,10 +55,13 @@ namespace SilkroadLauncher.Tests
         [InlineData(false, "dxvk.hud = fps\n")]
         public void StartTurnsDxvkOn(bool olderCopy, string? oldConf)
         {
-            // An older DXVK: the same length and marker, another last byte
-            byte[] older = File.ReadAllBytes(InGame("d3d9_dxvk.dll"));
-            older[^1] ^= 1;
-            if (olderCopy) File.WriteAllBytes(InGame("d3d9.dll"), older);
+            if (olderCopy)
+            {
+                // An older DXVK: the same length and marker, another last byte
+                byte[] older = File.ReadAllBytes(InGame("d3d9_dxvk.dll"));
+                older[^1] ^= 1;
+                File.WriteAllBytes(InGame("d3d9.dll"), older);
+            }
             if (oldConf != null) File.WriteAllText(InGame("dxvk.conf"), oldConf);
 
             Assert.Equal(0, Launch());
