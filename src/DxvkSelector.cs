@@ -71,11 +71,11 @@ namespace SilkroadLauncher
                 var create = Marshal.GetDelegateForFunctionPointer<Direct3DCreate9Fn>(p);
                 // The delegate's parameter is the SDK version. A null interface pointer is
                 // reported as code 4.
-                nint device = create(32u);
-                if (device == 0) return 4;
+                nint d3d = create(32u);
+                if (d3d == 0) return 4;
 
                 // IDirect3D9 vtable: 0 QueryInterface, 1 AddRef, 2 Release, 4 GetAdapterCount
-                nint d3dVtbl = Marshal.ReadIntPtr(device);
+                nint d3dVtbl = Marshal.ReadIntPtr(d3d);
                 // The slot index is multiplied by the pointer size. In a 64-bit process,
                 // GetAdapterCount is read at byte 32 and Release at byte 16.
                 nint adapterCountPtr = Marshal.ReadIntPtr(d3dVtbl, 4 * IntPtr.Size);
@@ -83,10 +83,10 @@ namespace SilkroadLauncher
                 var getAdapterCount = Marshal.GetDelegateForFunctionPointer<ComCallFn>(adapterCountPtr);
                 var release = Marshal.GetDelegateForFunctionPointer<ComCallFn>(relPtr);
 
-                uint adapters = getAdapterCount(device);
+                uint adapters = getAdapterCount(d3d);
                 // The count is read before Release, so the interface is not used after being
                 // released.
-                release(device);
+                release(d3d);
                 return adapters > 0 ? 1 : 5;
             }
             catch
