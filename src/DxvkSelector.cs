@@ -65,10 +65,10 @@ namespace SilkroadLauncher
                 nint lib = LoadLibraryW(dxvkPath);
                 if (lib == 0) return 2;
 
-                nint p = GetProcAddress(lib, "Direct3DCreate9");
-                if (p == 0) return 3;
+                nint createPtr = GetProcAddress(lib, "Direct3DCreate9");
+                if (createPtr == 0) return 3;
 
-                var create = Marshal.GetDelegateForFunctionPointer<Direct3DCreate9Fn>(p);
+                var create = Marshal.GetDelegateForFunctionPointer<Direct3DCreate9Fn>(createPtr);
                 // The delegate's parameter is the SDK version. A null interface pointer is
                 // reported as code 4.
                 nint d3d = create(32u);
